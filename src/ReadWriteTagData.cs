@@ -416,7 +416,7 @@ namespace ReadWriteTagData.ReadWriteTagData
                 }
 
                 var error = reader.WriteTagData(timeOut, wordPtr, mask, maskLength, accessPassword, bankToWrite, writeOffset, numOfBytesToWrite, dataToWrite, out tagCount);
-                if (tagCount == 3 || tagCount == 1 && (wErr <= 1))
+                if ((tagCount == 3 || tagCount == 1) && wErr <= 1)
                 {
                     Console.WriteLine("Error updating data retrying ... ");
                     // Stepping nIdx back makes the loop repeat the same field. wErr only ever
@@ -532,7 +532,7 @@ namespace ReadWriteTagData.ReadWriteTagData
                 }
 
                 var error = reader.WriteTagData(timeOut, wordPtr, mask, maskLength, accessPassword, bankToWrite, writeOffset, numOfBytesToWrite, dataToWrite, out tagCount);
-                if (tagCount == 3 || tagCount == 1 && (wErr <= 1))
+                if ((tagCount == 3 || tagCount == 1) && wErr <= 1)
                 {
                     Console.WriteLine("Error updating data retrying ... ");
                     nIdx = nIdx - 1;
