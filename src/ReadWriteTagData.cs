@@ -59,8 +59,7 @@ namespace ReadWriteTagData.ReadWriteTagData
                 // VB runtime error bookkeeping around the handler. It does not change what is
                 // printed.
                 ProjectData.SetProjectError(exc);
-                Exception ex = exc;
-                Console.WriteLine("Main: " + ex.ToString());
+                Console.WriteLine("Main: " + exc.ToString());
                 ProjectData.ClearProjectError();
             }
         }
@@ -86,17 +85,13 @@ namespace ReadWriteTagData.ReadWriteTagData
                 ushort maskLength = 96;
                 // Despite its name, this array holds the 12-byte EPC mask, not a password.
                 byte[] accessPassword = new byte[12];   // tag epc
-                string[] TAG_EPC = ReadWriteTagData.TAG_EPC;
                 int max = TAG_EPC.Length;
                 // Clamping keeps the parse loop inside the 12-byte buffer if TAG_EPC grows.
                 if (max > accessPassword.Length)
                     max = accessPassword.Length;
-                var loopTo = max - 1;
-                int i;
-                for (i = 0; i <= loopTo; i++)
+                for (int i = 0; i < max; i++)
                     accessPassword[i] = byte.Parse(TAG_EPC[i], System.Globalization.NumberStyles.HexNumber);
-                var loopTo1 = memBank.Length - 1;
-                for (int count = 0; count <= loopTo1; count++)
+                for (int count = 0; count < memBank.Length; count++)
                 {
                     byte tagCount = 0;
                     // Room for 100 words, which covers the largest read here of 8 words.
@@ -109,7 +104,7 @@ namespace ReadWriteTagData.ReadWriteTagData
                     selectedMemBank = memBank[count];
                     if (!bAllBanks)
                         return;
-                    RFIDStatus readTagDataStatus = reader.ReadTagData((uint)timeOut, wordPtr, mask, maskLength, accessPassword, selectedMemBank, address[count], lengthToRead, ref OUTDATA, out tagCount);
+                    RFIDStatus readTagDataStatus = reader.ReadTagData(timeOut, wordPtr, mask, maskLength, accessPassword, selectedMemBank, address[count], lengthToRead, ref OUTDATA, out tagCount);
                     if (readTagDataStatus == RFIDStatus.OPERATION_SUCCESS)
                     {
                         switch (count)
@@ -134,9 +129,8 @@ namespace ReadWriteTagData.ReadWriteTagData
                             case 2:
                                 {
                                     string sEPCData = "";
-                                    var loopTo2 = length[count] - 1;
                                     // Starts at word 2, so 6 of the 8 words read are shown.
-                                    for (int ctr = 2; ctr <= loopTo2; ctr++)
+                                    for (int ctr = 2; ctr < length[count]; ctr++)
                                     {
                                         string sCtrEPCData = Microsoft.VisualBasic.Conversion.Hex(OUTDATA[ctr]);
                                         sEPCData = sEPCData + sCtrEPCData + " ";
@@ -149,8 +143,7 @@ namespace ReadWriteTagData.ReadWriteTagData
                             case 3:
                                 {
                                     string sTIDData = "";
-                                    var loopTo3 = length[count] - 1;
-                                    for (int ctr = 0; ctr <= loopTo3; ctr++)
+                                    for (int ctr = 0; ctr < length[count]; ctr++)
                                     {
                                         string sCtrTIDData = Microsoft.VisualBasic.Conversion.Hex(OUTDATA[ctr]);
                                         sTIDData = sTIDData + sCtrTIDData + " ";
@@ -166,8 +159,7 @@ namespace ReadWriteTagData.ReadWriteTagData
                             case 4:
                                 {
                                     string sUserData = " ";
-                                    var loopTo4 = length[count] - 1;
-                                    for (int ctr = 0; ctr <= loopTo4; ctr++)
+                                    for (int ctr = 0; ctr < length[count]; ctr++)
                                     {
                                         string sCtrTIDDAta = Microsoft.VisualBasic.Conversion.Hex(OUTDATA[ctr]);
                                         sUserData = sUserData + sCtrTIDDAta + " ";
@@ -187,8 +179,7 @@ namespace ReadWriteTagData.ReadWriteTagData
             catch (Exception exc)
             {
                 ProjectData.SetProjectError(exc);
-                Exception ex = exc;
-                Console.WriteLine("Read Tag Data: " + ex.Message);
+                Console.WriteLine("Read Tag Data: " + exc.Message);
                 ProjectData.ClearProjectError();
             }
         }
@@ -210,12 +201,9 @@ namespace ReadWriteTagData.ReadWriteTagData
                 int max = TAG_EPC2.Length;
                 if (max > accessPassword.Length)
                     max = accessPassword.Length;
-                var loopTo = max - 1;
-                int i;
-                for (i = 0; i <= loopTo; i++)
+                for (int i = 0; i < max; i++)
                     accessPassword[i] = byte.Parse(TAG_EPC2[i], System.Globalization.NumberStyles.HexNumber);
-                var loopTo1 = memBank.Length - 1;
-                for (int count = 0; count <= loopTo1; count++)
+                for (int count = 0; count < memBank.Length; count++)
                 {
                     byte tagCount = 0; // out
                     ushort[] OUTDATA = new ushort[100]; //out
@@ -227,7 +215,7 @@ namespace ReadWriteTagData.ReadWriteTagData
                     selectedMemBank = memBank[count];
                     if (!bAllBanks)
                         return;
-                    RFIDStatus readTagDataStatus = reader.ReadTagData((uint)timeOut, wordPtr, mask, maskLength, accessPassword, selectedMemBank, address[count], lengthToRead, ref OUTDATA, out tagCount);
+                    RFIDStatus readTagDataStatus = reader.ReadTagData(timeOut, wordPtr, mask, maskLength, accessPassword, selectedMemBank, address[count], lengthToRead, ref OUTDATA, out tagCount);
                     if (readTagDataStatus == RFIDStatus.OPERATION_SUCCESS)
                     {
                         switch (count)
@@ -249,8 +237,7 @@ namespace ReadWriteTagData.ReadWriteTagData
                             case 2:
                                 {
                                     string sEPCData = "";
-                                    var loopTo2 = length[count] - 1;
-                                    for (int ctr = 2; ctr <= loopTo2; ctr++)
+                                    for (int ctr = 2; ctr < length[count]; ctr++)
                                     {
                                         string sCtrEPCData = Microsoft.VisualBasic.Conversion.Hex(OUTDATA[ctr]);
                                         sEPCData = sEPCData + sCtrEPCData + " ";
@@ -263,8 +250,7 @@ namespace ReadWriteTagData.ReadWriteTagData
                             case 3:
                                 {
                                     string sTIDData = "";
-                                    var loopTo3 = length[count] - 1;
-                                    for (int ctr = 0; ctr <= loopTo3; ctr++)
+                                    for (int ctr = 0; ctr < length[count]; ctr++)
                                     {
                                         string sCtrTIDData = Microsoft.VisualBasic.Conversion.Hex(OUTDATA[ctr]);
                                         sTIDData = sTIDData + sCtrTIDData + " ";
@@ -280,8 +266,7 @@ namespace ReadWriteTagData.ReadWriteTagData
                             case 4:
                                 {
                                     string sUserData = " ";
-                                    var loopTo4 = length[count] - 1;
-                                    for (int ctr = 0; ctr <= loopTo4; ctr++)
+                                    for (int ctr = 0; ctr < length[count]; ctr++)
                                     {
                                         string sCtrTIDDAta = Microsoft.VisualBasic.Conversion.Hex(OUTDATA[ctr]);
                                         sUserData = sUserData + sCtrTIDDAta + " ";
@@ -301,8 +286,7 @@ namespace ReadWriteTagData.ReadWriteTagData
             catch (Exception exc)
             {
                 ProjectData.SetProjectError(exc);
-                Exception ex = exc;
-                Console.WriteLine("Read Tag Data: " + ex.Message);
+                Console.WriteLine("Read Tag Data: " + exc.Message);
                 ProjectData.ClearProjectError();
             }
         }
@@ -323,19 +307,18 @@ namespace ReadWriteTagData.ReadWriteTagData
             uint timeOut = 0;
 
             // Access password is the 32-bit unsigned integer
-            uint accesspw = (uint)(long)(TAG_ACCESS_PASSWORD);
+            uint accesspw = TAG_ACCESS_PASSWORD;
 
             // kill password is the 32-bit unsigned integer
-            uint killpw = (uint)(long)(TAG_KILL_PASSWORD);
+            uint killpw = TAG_KILL_PASSWORD;
 
             // Convert entered Tag ID Value into an array of bytes
-            int iLastTagIDByte = (int)Math.Round(maskLength / (double)16 - 1);
+            int iLastTagIDByte = maskLength / 16 - 1;
             for (int idx = 0; idx <= iLastTagIDByte; idx++)
             {
-                ushort tagIDByte = 0;
                 // TAG_ID must hold parseable hex, so ReadTagData has to have read the TID
                 // successfully first.
-                tagIDByte = Convert.ToUInt16(TAG_ID[idx], 16);
+                ushort tagIDByte = Convert.ToUInt16(TAG_ID[idx], 16);
                 // Big-endian split. For example, "E280" gives 0xE2 and then 0x80.
                 accessPassword[idx * 2] = (byte)((tagIDByte >> 8) & 0xFF);
                 accessPassword[idx * 2 + 1] = (byte)(tagIDByte & 0xFF);
@@ -446,18 +429,17 @@ namespace ReadWriteTagData.ReadWriteTagData
             uint timeOut = 0;
 
             // Access password is the 32-bit unsigned integer
-            uint accesspw = (uint)(long)(TAG_ACCESS_PASSWORD);
+            uint accesspw = TAG_ACCESS_PASSWORD;
 
             // kill password is the 32-bit unsigned integer
-            uint killpw = (uint)(long)(TAG_KILL_PASSWORD);
+            uint killpw = TAG_KILL_PASSWORD;
 
             // Convert entered Tag ID Value into an array of bytes
-            int iLastTagIDByte = (int)Math.Round(maskLength / (double)16 - 1);
+            int iLastTagIDByte = maskLength / 16 - 1;
             for (int idx = 0; idx <= iLastTagIDByte; idx++)
             {
-                ushort tagIDByte = 0;
                 // Uses the TID as last read by ReadTagData2.
-                tagIDByte = Convert.ToUInt16(TAG_ID[idx], 16);
+                ushort tagIDByte = Convert.ToUInt16(TAG_ID[idx], 16);
                 accessPassword[idx * 2] = (byte)((tagIDByte >> 8) & 0xFF);
                 accessPassword[idx * 2 + 1] = (byte)(tagIDByte & 0xFF);
             }
