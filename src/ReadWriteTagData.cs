@@ -78,19 +78,18 @@ namespace ReadWriteTagData.ReadWriteTagData
                 // leaves the 6-word (96-bit) EPC.
                 ushort[] length = new ushort[] { 2, 2, 8, 6, 8 }; // Tag length to read from each bank
                 ushort[] address = new ushort[] { 0, 2, 0, 0, 0 };  // Start address of each bank
-                // Together with mask and maskLength, this selects the tag by the 96-bit EPC held
-                // in accessPassword.
-                byte wordPtr = 1;
-                ushort mask = 32;
+                // Together with maskPointer and maskLength, this selects the tag by the 96-bit EPC held
+                // in maskData.
+                byte maskBank = 1;
+                ushort maskPointer = 32;
                 ushort maskLength = 96;
-                // Despite its name, this array holds the 12-byte EPC mask, not a password.
-                byte[] accessPassword = new byte[12];   // tag epc
+                byte[] maskData = new byte[12];   // tag epc
                 int max = TAG_EPC.Length;
                 // Clamping keeps the parse loop inside the 12-byte buffer if TAG_EPC grows.
-                if (max > accessPassword.Length)
-                    max = accessPassword.Length;
+                if (max > maskData.Length)
+                    max = maskData.Length;
                 for (int i = 0; i < max; i++)
-                    accessPassword[i] = byte.Parse(TAG_EPC[i], System.Globalization.NumberStyles.HexNumber);
+                    maskData[i] = byte.Parse(TAG_EPC[i], System.Globalization.NumberStyles.HexNumber);
                 for (int count = 0; count < memBank.Length; count++)
                 {
                     byte tagCount = 0;
@@ -104,7 +103,7 @@ namespace ReadWriteTagData.ReadWriteTagData
                     selectedMemBank = memBank[count];
                     if (!bAllBanks)
                         return;
-                    RFIDStatus readTagDataStatus = reader.ReadTagData(timeOut, wordPtr, mask, maskLength, accessPassword, selectedMemBank, address[count], lengthToRead, ref OUTDATA, out tagCount);
+                    RFIDStatus readTagDataStatus = reader.ReadTagData(timeOut, maskBank, maskPointer, maskLength, maskData, selectedMemBank, address[count], lengthToRead, ref OUTDATA, out tagCount);
                     if (readTagDataStatus == RFIDStatus.OPERATION_SUCCESS)
                     {
                         switch (count)
@@ -191,18 +190,18 @@ namespace ReadWriteTagData.ReadWriteTagData
                 byte[] memBank = new byte[] { 0, 0, 1, 2, 3 };// 0 = reserved, 1 = epc, 2 = tid, 3 = user
                 ushort[] length = new ushort[] { 2, 2, 8, 6, 8 };// Tag length to read from each bank
                 ushort[] address = new ushort[] { 0, 2, 0, 0, 0 }; // Start address of each bank
-                byte wordPtr = 1;
-                ushort mask = 32;
+                byte maskBank = 1;
+                ushort maskPointer = 32;
                 ushort maskLength = 96;
-                byte[] accessPassword = new byte[12]; // tag epc
+                byte[] maskData = new byte[12]; // tag epc
                 // Matches the EPC that UpdateSelectedTagFields writes: the last word becomes 5555.
                 string[] TAG_EPC2 = new string[] { "66", "66", "66", "66", "66", "66", "66", "66", "66", "66", "55", "55" };
 
                 int max = TAG_EPC2.Length;
-                if (max > accessPassword.Length)
-                    max = accessPassword.Length;
+                if (max > maskData.Length)
+                    max = maskData.Length;
                 for (int i = 0; i < max; i++)
-                    accessPassword[i] = byte.Parse(TAG_EPC2[i], System.Globalization.NumberStyles.HexNumber);
+                    maskData[i] = byte.Parse(TAG_EPC2[i], System.Globalization.NumberStyles.HexNumber);
                 for (int count = 0; count < memBank.Length; count++)
                 {
                     byte tagCount = 0; // out
@@ -215,7 +214,7 @@ namespace ReadWriteTagData.ReadWriteTagData
                     selectedMemBank = memBank[count];
                     if (!bAllBanks)
                         return;
-                    RFIDStatus readTagDataStatus = reader.ReadTagData(timeOut, wordPtr, mask, maskLength, accessPassword, selectedMemBank, address[count], lengthToRead, ref OUTDATA, out tagCount);
+                    RFIDStatus readTagDataStatus = reader.ReadTagData(timeOut, maskBank, maskPointer, maskLength, maskData, selectedMemBank, address[count], lengthToRead, ref OUTDATA, out tagCount);
                     if (readTagDataStatus == RFIDStatus.OPERATION_SUCCESS)
                     {
                         switch (count)
@@ -295,12 +294,12 @@ namespace ReadWriteTagData.ReadWriteTagData
         {
             bool functionReturnValue = true;
             // Differs from the reads: here the tag is selected by the TID rather than the EPC.
-            byte wordPtr = 2; // start address
-            ushort mask = 0;
+            byte maskBank = 2;
+            ushort maskPointer = 0;
 
             ushort maskLength = 96; // maskbit   length
 
-            byte[] accessPassword = new byte[12];
+            byte[] maskData = new byte[12];
 
             byte tagCount = 0; // out
 
@@ -320,8 +319,8 @@ namespace ReadWriteTagData.ReadWriteTagData
                 // successfully first.
                 ushort tagIDByte = Convert.ToUInt16(TAG_ID[idx], 16);
                 // Big-endian split. For example, "E280" gives 0xE2 and then 0x80.
-                accessPassword[idx * 2] = (byte)((tagIDByte >> 8) & 0xFF);
-                accessPassword[idx * 2 + 1] = (byte)(tagIDByte & 0xFF);
+                maskData[idx * 2] = (byte)((tagIDByte >> 8) & 0xFF);
+                maskData[idx * 2 + 1] = (byte)(tagIDByte & 0xFF);
             }
 
             // Array of strings containing titles of data to be updated so we can loop through below
@@ -398,7 +397,7 @@ namespace ReadWriteTagData.ReadWriteTagData
                         }
                 }
 
-                var error = reader.WriteTagData(timeOut, wordPtr, mask, maskLength, accessPassword, bankToWrite, writeOffset, numOfBytesToWrite, dataToWrite, out tagCount);
+                var error = reader.WriteTagData(timeOut, maskBank, maskPointer, maskLength, maskData, bankToWrite, writeOffset, numOfBytesToWrite, dataToWrite, out tagCount);
                 if ((tagCount == 3 || tagCount == 1) && wErr <= 1)
                 {
                     Console.WriteLine("Error updating data retrying ... ");
@@ -417,12 +416,12 @@ namespace ReadWriteTagData.ReadWriteTagData
         private static bool ResetTagData()
         {
             bool functionReturnValue = true;
-            byte wordPtr = 2; // start address
-            ushort mask = 0;
+            byte maskBank = 2;
+            ushort maskPointer = 0;
 
             ushort maskLength = 96; // maskbit   length
 
-            byte[] accessPassword = new byte[12];
+            byte[] maskData = new byte[12];
 
             byte tagCount = 0; // out
 
@@ -440,8 +439,8 @@ namespace ReadWriteTagData.ReadWriteTagData
             {
                 // Uses the TID as last read by ReadTagData2.
                 ushort tagIDByte = Convert.ToUInt16(TAG_ID[idx], 16);
-                accessPassword[idx * 2] = (byte)((tagIDByte >> 8) & 0xFF);
-                accessPassword[idx * 2 + 1] = (byte)(tagIDByte & 0xFF);
+                maskData[idx * 2] = (byte)((tagIDByte >> 8) & 0xFF);
+                maskData[idx * 2 + 1] = (byte)(tagIDByte & 0xFF);
             }
 
             // Array of strings containing titles of data to be updated so we can loop through below
@@ -513,7 +512,7 @@ namespace ReadWriteTagData.ReadWriteTagData
                         }
                 }
 
-                var error = reader.WriteTagData(timeOut, wordPtr, mask, maskLength, accessPassword, bankToWrite, writeOffset, numOfBytesToWrite, dataToWrite, out tagCount);
+                var error = reader.WriteTagData(timeOut, maskBank, maskPointer, maskLength, maskData, bankToWrite, writeOffset, numOfBytesToWrite, dataToWrite, out tagCount);
                 if ((tagCount == 3 || tagCount == 1) && wErr <= 1)
                 {
                     Console.WriteLine("Error updating data retrying ... ");

@@ -29,11 +29,11 @@ namespace RFID.Reader
 
         /// <summary>
         /// Copies length words from word address of memBank into data, when the tag is selected:
-        /// the maskLength bits of bank wordPtr from bit mask on equal the bits of maskData.
+        /// the maskLength bits of bank maskBank from bit maskPointer on equal the bits of maskData.
         /// </summary>
-        public RFIDStatus ReadTagData(uint timeOut, byte wordPtr, ushort mask, ushort maskLength, byte[] maskData, byte memBank, ushort address, ushort length, ref ushort[] data, out byte tagCount)
+        public RFIDStatus ReadTagData(uint timeOut, byte maskBank, ushort maskPointer, ushort maskLength, byte[] maskData, byte memBank, ushort address, ushort length, ref ushort[] data, out byte tagCount)
         {
-            if (!Selected(wordPtr, mask, maskLength, maskData))
+            if (!Selected(maskBank, maskPointer, maskLength, maskData))
             {
                 tagCount = 1;
                 return RFIDStatus.NO_TAG_SELECTED;
@@ -47,9 +47,9 @@ namespace RFID.Reader
         /// Copies length words of data to word address of memBank, when the tag is selected as in
         /// ReadTagData, and saves the tag file.
         /// </summary>
-        public RFIDStatus WriteTagData(uint timeOut, byte wordPtr, ushort mask, ushort maskLength, byte[] maskData, byte memBank, ushort address, ushort length, ushort[] data, out byte tagCount)
+        public RFIDStatus WriteTagData(uint timeOut, byte maskBank, ushort maskPointer, ushort maskLength, byte[] maskData, byte memBank, ushort address, ushort length, ushort[] data, out byte tagCount)
         {
-            if (!Selected(wordPtr, mask, maskLength, maskData))
+            if (!Selected(maskBank, maskPointer, maskLength, maskData))
             {
                 tagCount = 1;
                 return RFIDStatus.NO_TAG_SELECTED;
