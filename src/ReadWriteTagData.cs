@@ -160,8 +160,8 @@ namespace ReadWriteTagData.ReadWriteTagData
                                     string sUserData = " ";
                                     for (int ctr = 0; ctr < length[count]; ctr++)
                                     {
-                                        string sCtrTIDDAta = Microsoft.VisualBasic.Conversion.Hex(OUTDATA[ctr]);
-                                        sUserData = sUserData + sCtrTIDDAta + " ";
+                                        string sCtrUserData = Microsoft.VisualBasic.Conversion.Hex(OUTDATA[ctr]);
+                                        sUserData = sUserData + sCtrUserData + " ";
                                     }
                                     Console.WriteLine("User Data: " + sUserData);
 
@@ -267,8 +267,8 @@ namespace ReadWriteTagData.ReadWriteTagData
                                     string sUserData = " ";
                                     for (int ctr = 0; ctr < length[count]; ctr++)
                                     {
-                                        string sCtrTIDDAta = Microsoft.VisualBasic.Conversion.Hex(OUTDATA[ctr]);
-                                        sUserData = sUserData + sCtrTIDDAta + " ";
+                                        string sCtrUserData = Microsoft.VisualBasic.Conversion.Hex(OUTDATA[ctr]);
+                                        sUserData = sUserData + sCtrUserData + " ";
                                     }
                                     Console.WriteLine("User Data: " + sUserData);
 
@@ -312,15 +312,15 @@ namespace ReadWriteTagData.ReadWriteTagData
             uint killpw = TAG_KILL_PASSWORD;
 
             // Convert entered Tag ID Value into an array of bytes
-            int iLastTagIDByte = maskLength / 16 - 1;
-            for (int idx = 0; idx <= iLastTagIDByte; idx++)
+            int iLastTagIDWord = maskLength / 16 - 1;
+            for (int idx = 0; idx <= iLastTagIDWord; idx++)
             {
                 // TAG_ID must hold parseable hex, so ReadTagData has to have read the TID
                 // successfully first.
-                ushort tagIDByte = Convert.ToUInt16(TAG_ID[idx], 16);
+                ushort tagIDWord = Convert.ToUInt16(TAG_ID[idx], 16);
                 // Big-endian split. For example, "E280" gives 0xE2 and then 0x80.
-                maskData[idx * 2] = (byte)((tagIDByte >> 8) & 0xFF);
-                maskData[idx * 2 + 1] = (byte)(tagIDByte & 0xFF);
+                maskData[idx * 2] = (byte)((tagIDWord >> 8) & 0xFF);
+                maskData[idx * 2 + 1] = (byte)(tagIDWord & 0xFF);
             }
 
             // Array of strings containing titles of data to be updated so we can loop through below
@@ -344,8 +344,7 @@ namespace ReadWriteTagData.ReadWriteTagData
                 functionReturnValue = true;
                 byte bankToWrite = MemBank[nIdx];
                 ushort writeOffset = address[nIdx];
-                // Despite its name, this is a count of words, not bytes.
-                ushort numOfBytesToWrite = length[nIdx];
+                ushort numOfWordsToWrite = length[nIdx];
                 switch (nIdx)
                 {
                     case 0:
@@ -370,7 +369,7 @@ namespace ReadWriteTagData.ReadWriteTagData
                         {
                             // Six words, which must match length[2].
                             string[] sEPChex = new string[] { "6666", "6666", "6666", "6666", "6666", "5555" };
-                            int lastUIDX = numOfBytesToWrite - 1;
+                            int lastUIDX = numOfWordsToWrite - 1;
                             for (int uidx = 0; uidx <= lastUIDX; uidx++)
                             {
                                 ushort ushortEPC = Convert.ToUInt16(sEPChex[uidx], 16);
@@ -386,18 +385,18 @@ namespace ReadWriteTagData.ReadWriteTagData
                             // the reset value of 0004, so the read-back can show that the write
                             // took effect.
                             string[] sWordData = new string[] { "0000", "0000", "0000", "0000", "0000", "0000", "0000", "0006" };
-                            int lastUIDX = numOfBytesToWrite - 1;
+                            int lastUIDX = numOfWordsToWrite - 1;
                             for (int uidx = 0; uidx <= lastUIDX; uidx++)
                             {
-                                ushort ushortTIDData = Convert.ToUInt16(sWordData[uidx], 16);
-                                dataToWrite[uidx] = ushortTIDData;
+                                ushort ushortUserData = Convert.ToUInt16(sWordData[uidx], 16);
+                                dataToWrite[uidx] = ushortUserData;
                             }
 
                             break;
                         }
                 }
 
-                var error = reader.WriteTagData(timeOut, maskBank, maskPointer, maskLength, maskData, bankToWrite, writeOffset, numOfBytesToWrite, dataToWrite, out tagCount);
+                var error = reader.WriteTagData(timeOut, maskBank, maskPointer, maskLength, maskData, bankToWrite, writeOffset, numOfWordsToWrite, dataToWrite, out tagCount);
                 if ((tagCount == 3 || tagCount == 1) && wErr <= 1)
                 {
                     Console.WriteLine("Error updating data retrying ... ");
@@ -434,13 +433,13 @@ namespace ReadWriteTagData.ReadWriteTagData
             uint killpw = TAG_KILL_PASSWORD;
 
             // Convert entered Tag ID Value into an array of bytes
-            int iLastTagIDByte = maskLength / 16 - 1;
-            for (int idx = 0; idx <= iLastTagIDByte; idx++)
+            int iLastTagIDWord = maskLength / 16 - 1;
+            for (int idx = 0; idx <= iLastTagIDWord; idx++)
             {
                 // Uses the TID as last read by ReadTagData2.
-                ushort tagIDByte = Convert.ToUInt16(TAG_ID[idx], 16);
-                maskData[idx * 2] = (byte)((tagIDByte >> 8) & 0xFF);
-                maskData[idx * 2 + 1] = (byte)(tagIDByte & 0xFF);
+                ushort tagIDWord = Convert.ToUInt16(TAG_ID[idx], 16);
+                maskData[idx * 2] = (byte)((tagIDWord >> 8) & 0xFF);
+                maskData[idx * 2 + 1] = (byte)(tagIDWord & 0xFF);
             }
 
             // Array of strings containing titles of data to be updated so we can loop through below
@@ -464,7 +463,7 @@ namespace ReadWriteTagData.ReadWriteTagData
                 functionReturnValue = true;
                 byte bankToWrite = MemBank[nIdx];
                 ushort writeOffset = address[nIdx];
-                ushort numOfBytesToWrite = length[nIdx];
+                ushort numOfWordsToWrite = length[nIdx];
                 switch (nIdx)
                 {
                     case 0:
@@ -488,7 +487,7 @@ namespace ReadWriteTagData.ReadWriteTagData
                             // Joins byte pairs into words. For example, "66" + "66" gives "6666",
                             // which parses to 0x6666.
                             string[] TAG_EPCHex = new string[] { TAG_EPC[0] + TAG_EPC[1], TAG_EPC[2] + TAG_EPC[3], TAG_EPC[4] + TAG_EPC[5], TAG_EPC[6] + TAG_EPC[7], TAG_EPC[8] + TAG_EPC[9], TAG_EPC[10] + TAG_EPC[11] };
-                            int lastUIDX = numOfBytesToWrite - 1;
+                            int lastUIDX = numOfWordsToWrite - 1;
                             for (int uidx = 0; uidx <= lastUIDX; uidx++)
                             {
                                 ushort ushortEPC = Convert.ToUInt16(TAG_EPCHex[uidx], 16);
@@ -501,18 +500,18 @@ namespace ReadWriteTagData.ReadWriteTagData
                     case 3:
                         {
                             string[] sWordData = new string[] { "0000", "0000", "0000", "0000", "0000", "0000", "0000", "0004" };
-                            int lastUIDX = numOfBytesToWrite - 1;
+                            int lastUIDX = numOfWordsToWrite - 1;
                             for (int uidx = 0; uidx <= lastUIDX; uidx++)
                             {
-                                ushort ushortTIDData = Convert.ToUInt16(sWordData[uidx], 16);
-                                dataToWrite[uidx] = ushortTIDData;
+                                ushort ushortUserData = Convert.ToUInt16(sWordData[uidx], 16);
+                                dataToWrite[uidx] = ushortUserData;
                             }
 
                             break;
                         }
                 }
 
-                var error = reader.WriteTagData(timeOut, maskBank, maskPointer, maskLength, maskData, bankToWrite, writeOffset, numOfBytesToWrite, dataToWrite, out tagCount);
+                var error = reader.WriteTagData(timeOut, maskBank, maskPointer, maskLength, maskData, bankToWrite, writeOffset, numOfWordsToWrite, dataToWrite, out tagCount);
                 if ((tagCount == 3 || tagCount == 1) && wErr <= 1)
                 {
                     Console.WriteLine("Error updating data retrying ... ");
