@@ -50,7 +50,7 @@ namespace ReadWriteTagData.ReadWriteTagData
                 ReadTagData();
                 UpdateSelectedTagFields();
                 // as a test, read the new data we've just written
-                ReadTagData2();
+                ReadUpdatedTagData();
                 // Writes back zero passwords, the all-66 EPC and the starting user data.
                 ResetTagData();
             }
@@ -183,7 +183,7 @@ namespace ReadWriteTagData.ReadWriteTagData
             }
         }
 
-        private static void ReadTagData2()
+        private static void ReadUpdatedTagData()
         {
             try
             {
@@ -195,13 +195,13 @@ namespace ReadWriteTagData.ReadWriteTagData
                 ushort maskLength = 96;
                 byte[] maskData = new byte[12]; // tag epc
                 // Matches the EPC that UpdateSelectedTagFields writes: the last word becomes 5555.
-                string[] TAG_EPC2 = new string[] { "66", "66", "66", "66", "66", "66", "66", "66", "66", "66", "55", "55" };
+                string[] UPDATED_TAG_EPC = new string[] { "66", "66", "66", "66", "66", "66", "66", "66", "66", "66", "55", "55" };
 
-                int max = TAG_EPC2.Length;
+                int max = UPDATED_TAG_EPC.Length;
                 if (max > maskData.Length)
                     max = maskData.Length;
                 for (int i = 0; i < max; i++)
-                    maskData[i] = byte.Parse(TAG_EPC2[i], System.Globalization.NumberStyles.HexNumber);
+                    maskData[i] = byte.Parse(UPDATED_TAG_EPC[i], System.Globalization.NumberStyles.HexNumber);
                 for (int count = 0; count < memBank.Length; count++)
                 {
                     byte tagCount = 0; // out
@@ -436,7 +436,7 @@ namespace ReadWriteTagData.ReadWriteTagData
             int iLastTagIDWord = maskLength / 16 - 1;
             for (int idx = 0; idx <= iLastTagIDWord; idx++)
             {
-                // Uses the TID as last read by ReadTagData2.
+                // Uses the TID as last read by ReadUpdatedTagData.
                 ushort tagIDWord = Convert.ToUInt16(TAG_ID[idx], 16);
                 maskData[idx * 2] = (byte)((tagIDWord >> 8) & 0xFF);
                 maskData[idx * 2 + 1] = (byte)(tagIDWord & 0xFF);
